@@ -41,7 +41,7 @@ namespace WelnoTec
             catch { }
         }
 
-        private async Task ClearBrowsingData(DateTime since, bool history, bool site, bool cache, bool downloads)
+        internal async Task ClearBrowsingData(DateTime since, bool history, bool site, bool cache, bool downloads)
         {
             CoreWebView2BrowsingDataKinds kinds = 0;
             if (history) kinds |= CoreWebView2BrowsingDataKinds.BrowsingHistory;

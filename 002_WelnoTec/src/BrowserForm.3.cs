@@ -38,7 +38,7 @@ namespace WelnoTec
                 // while the tab is current.
                 if (Cur() != t) return;              // pasif sekmenin yüzdesini yazma
                 int p = (int)Math.Round(view.ZoomFactor * 100);
-                if (p != t.Zoom) { t.Zoom = p; AnnounceAudio(t); RefreshChrome(); }
+                if (p != t.Zoom) { t.Zoom = p; AnnounceAudio(t); UpdateChrome(); }
             };
 
             // Reklam engeli — kapalıyken hiç filtre eklenmez (istekler doğrudan iner); gezgin
@@ -66,34 +66,42 @@ namespace WelnoTec
                 if (t.Core == null) return;
                 AnnounceAudio(t);
                 bool isCur = Cur() == t;
-                if (isCur) RefreshChrome(); else if (path != null) path.Invalidate();
+                if (isCur) UpdateChrome(); else strip.Invalidate();
             };
             c.DocumentTitleChanged += (o, e) =>
             {
                 // An empty page title falls back to the address so the tab never shows a blank
                 // label.
                 string nt = c.DocumentTitle; if (string.IsNullOrEmpty(nt)) nt = c.Source;
-                t.Title = nt; Theme.PushTitle(t.Id, nt); if (Cur() == t) Text = nt + TitleSuffix();
-                RefreshOrbit();
-                if (Suggest_ != null) Suggest_.Refresh();
+                t.Title = nt; if (Cur() == t) Text = nt + TitleSuffix();
+                strip.Invalidate();
             };
             c.SourceChanged += (o, e) =>
             {
                 t.Url = c.Source;
-                if (Cur() == t) { addr.Text = t.Url; RefreshAddrIcon(); RefreshChrome(); UpdateWeb(); }
+                // A real address ends an internal page (history, reader); their own source is about:blank.
+                if (t.Url != Home) t.Internal = null;
+                if (Cur() == t) UpdateChrome();
                 if (Tray != null) Tray.Text = BrowserForm.TrayClip(t.Title + (audioTabs.Contains(t) ? " 🔊" : ""));
             };
-            c.HistoryChanged += (o, e) => { if (Cur() == t) RefreshChrome(); };
-            c.NavigationStarting += (o, e) => { if (Cur() == t) RefreshChrome(); };
-            c.NavigationCompleted += (o, e) => { SaveOpen(); };
+            c.HistoryChanged += (o, e) => { if (Cur() == t) UpdateChrome(); };
+            c.NavigationStarting += (o, e) => { t.Loading = true; if (Cur() == t) UpdateChrome(); strip.Invalidate(); };
+            c.NavigationCompleted += (o, e) =>
+            {
+                t.Loading = false;
+                // Internal pages and private windows leave no history.
+                if (e.IsSuccess && t.Internal == null && !priv && Store.AddHistory(c.Source, c.DocumentTitle)) Suggest(c.Source);
+                if (Cur() == t) UpdateChrome();
+                strip.Invalidate();
+                SaveOpen();
+            };
             c.NewWindowRequested += (o, e) => { if (t.OnNewWindow != null) t.OnNewWindow(e); };
             c.ServerCertificateErrorDetected += (o, e) => { e.Action = CoreWebView2ServerCertificateErrorAction.Cancel; };
             c.ContainsFullScreenElementChanged += (o, e) =>
             {
                 // Only the current tab may change the window's fullscreen state.
                 if (Cur() != t) return;                       // pasif sekmenin durumunu yazma
-                isFullscreen = c.ContainsFullScreenElement;
-                ApplyState();
+                SetFullScreen(c.ContainsFullScreenElement);
             };
 
             // A failed script injection does not stop the tab from loading.

@@ -354,7 +354,7 @@ namespace WelnoTec
             {
                 GecmisIceAktar.Kaynak kk = k;
                 m.Items.Add(new ToolStripMenuItem((k.Tarayici + " · " + k.Ad + (k.Sayi > 0 ? "  (" + k.Sayi + ")" : "")).Replace("&", "&&"), null,
-                    delegate { ImportHistory(kk); }));
+                    delegate { ImportBrowserHistory(kk); }));
             }
             ShowUnderGear(m);
         }

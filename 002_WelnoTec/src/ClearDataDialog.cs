@@ -58,8 +58,8 @@ namespace WelnoTec
             ok.Click += async delegate
             {
                 ok.Enabled = false; ok.Text = "Siliniyor…";
-                await host.ClearData(Since(), cHistory.Checked, cSite.Checked, cCache.Checked, cDown.Checked);
-                // Setting DialogResult closes the modal dialog, and only after ClearData has
+                await host.ClearBrowsingData(Since(), cHistory.Checked, cSite.Checked, cCache.Checked, cDown.Checked);
+                // Setting DialogResult closes the modal dialog, and only after ClearBrowsingData has
                 // completed.
                 DialogResult = DialogResult.OK;
             };

@@ -28,6 +28,9 @@ namespace WelnoTec
         public TabGroup Group;
         public BrowserForm Owner;
         public bool Pinned, Muted, Audio;
+        public string Url;
+        public int Zoom = 100;
+        public Action<CoreWebView2NewWindowRequestedEventArgs> OnNewWindow;
     }
 
     internal class Strip : Panel

@@ -243,6 +243,11 @@ namespace WelnoTec
         public static List<Entry> Mailboxes = new List<Entry>();
         public static void SaveMailboxes() { Write(MailFile, Mailboxes); }
 
+        // İndirilenler de aynı biçimde; başlık sütunu dosyanın yolu.
+        private static string DlFile => Path.Combine(Dir, "indirilenler.tsv");
+        public static List<Entry> LoadDownloads() { return Read(DlFile); }
+        public static void SaveDownloads(List<Entry> list) { Write(DlFile, list); }
+
         private static string SesFile => Path.Combine(Dir, "oturum.tsv");
 
         /// <summary>Son oturumda açık olan sekmeler.</summary>

@@ -1,0 +1,4 @@
+using Xunit;
+
+// Parallel WinForms tests crash libgdiplus.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
