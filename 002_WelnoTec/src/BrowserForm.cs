@@ -313,9 +313,12 @@ namespace WelnoTec
                 FolderMenu(mn, b.Folder, made).DropDownItems.Add(item);
             }
             ContextMenuStrip m = new ContextMenuStrip { Font = uiFont, ShowImageMargin = false };
-            // Adding an item to the new strip moves it out of mn's collection, so index 0 is
-            // always the next one to move.
-            while (mn.DropDownItems.Count > 0) { m.Items.Add(mn.DropDownItems[0]); }
+            // The items are copied out first: Mono does not take an item added to another strip
+            // out of mn's collection.
+            ToolStripItem[] items = new ToolStripItem[mn.DropDownItems.Count];
+            mn.DropDownItems.CopyTo(items, 0);
+            mn.DropDownItems.Clear();
+            m.Items.AddRange(items);
             ShowUnderGear(m);
         }
 
