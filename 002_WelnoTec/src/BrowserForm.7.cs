@@ -151,15 +151,13 @@ namespace WelnoTec
             strip.Invalidate();
         }
 
+        // Uygulama görünümünü bırakır; yerine ne gösterileceğini çağıran seçer.
         void HideApp()
         {
             Tab t = shownApp;
             shownApp = null;
             if (t.Wa && !WaKeepAliveOn) { CloseApp(t); }
-            if (selected != null) { selected.HiddenAt = null; ShowTab(selected); }
             UpdateAppIcons();
-            UpdateChrome(true);
-            strip.Invalidate();
         }
 
         void CloseApp(Tab t)
@@ -173,7 +171,7 @@ namespace WelnoTec
         void ToggleWhatsApp()
         {
             Tab wa = apps.Find(a => a.Wa);
-            if (wa != null && wa == shownApp) { HideApp(); return; }
+            if (wa != null && wa == shownApp) { HideApp(); Select(selected); return; }
             ShowApp(wa ?? NewApp(WaUrl, null, null));
         }
 
@@ -188,7 +186,7 @@ namespace WelnoTec
                 m.Items.Add(new ToolStripMenuItem(box.Title.Replace("&", "&&"), null, delegate
                 {
                     Tab t = apps.Find(a => a.MailId == id);
-                    if (t != null && t == shownApp) { HideApp(); return; }
+                    if (t != null && t == shownApp) { HideApp(); Select(selected); return; }
                     ShowApp(t ?? NewApp(box.Url, id, "posta_" + id));
                 }) { ToolTipText = box.Url, Checked = shownApp != null && shownApp.MailId == id });
             }
