@@ -6,7 +6,7 @@ cd "$(dirname "$0")"
 [ -d node_modules/@phosphor-icons/web ] || npm ci --no-audit --no-fund || exit 1
 dotnet build tests/torvavo.Tests.csproj -c Release -nologo -v q -clp:ErrorsOnly || exit 1
 # The programs keep their data under LocalApplicationData: a fresh folder keeps the user's own
-# untouched. Fonts beside the running program count as installed (stubs/fontconfig, see README).
+# untouched. Fonts in the working directory count as installed (stubs/fontconfig, see README).
 export XDG_DATA_HOME="$(mktemp -d)" MONO_IOMAP=all FONTCONFIG_FILE="$PWD/stubs/fontconfig/fonts.conf"
 rm -rf TestResults && mkdir -p TestResults
 runner="$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net452/xunit.console.exe"

@@ -39,8 +39,10 @@ namespace WelnoTec
             get { return downloads ?? (downloads = Store.LoadDownloads().ConvertAll(e => new Download { Time = e.Time, Url = e.Url, File = e.Title })); }
         }
 
+        // Gizli pencere diske bir şey bırakmaz: indirmeleri listeye girmez.
         void HookDownloads(Tab t, CoreWebView2 c)
         {
+            if (priv) { return; }
             c.DownloadStarting += (o, e) =>
             {
                 CoreWebView2DownloadOperation op = e.DownloadOperation;

@@ -44,52 +44,38 @@ namespace WelnoTec
             var list = new List<Profil>();
             // With no Chrome data folder an empty list is returned and no exception is raised.
             if (!Directory.Exists(Kok)) return list;
-            Dictionary<string, object> info = Bilgi(Kok);
+            Dictionary<string, object> info = null;
+            try
+            {
+                var ls = Json(Path.Combine(Kok, "Local State")) as Dictionary<string, object>;
+                info = (((Dictionary<string, object>)ls["profile"])["info_cache"]) as Dictionary<string, object>;
+            }
+            catch { }
             foreach (string dir in Directory.GetDirectories(Kok))
             {
                 if (!File.Exists(Path.Combine(dir, "Bookmarks"))) continue;
-                string k = Path.GetFileName(dir);
+                string k = Path.GetFileName(dir), ad = "";
+                if (info != null)
+                {
+                    object c;
+                    if (info.TryGetValue(k, out c))
+                    {
+                        var m = c as Dictionary<string, object>;
+                        ad = Str(m, "name");
+                        string u = Str(m, "user_name");
+                        // The account name is appended only when the profile name does not already
+                        // contain it.
+                        if (u.Length > 0 && !ad.Contains(u)) ad += " — " + u;
+                    }
+                }
                 // Each profile's bookmarks are read in full just to count them; profiles with none
                 // are left out.
                 int n = Oku(k).Count;
-                if (n > 0) list.Add(new Profil { Klasor = k, Ad = Ad(info, k), Sayi = n });
+                if (n > 0) list.Add(new Profil { Klasor = k, Ad = ad.Length > 0 ? ad : k, Sayi = n });
             }
             // Sorted by descending bookmark count, so the fullest profile comes first.
             list.Sort(delegate (Profil a, Profil b) { return b.Sayi.CompareTo(a.Sayi); });
             return list;
-        }
-
-        /// <summary>
-        /// The profiles' info_cache from the browser's Local State (shared with GecmisIceAktar);
-        /// null when it cannot be read.
-        /// </summary>
-        internal static Dictionary<string, object> Bilgi(string kok)
-        {
-            try
-            {
-                var ls = Json(Path.Combine(kok, "Local State")) as Dictionary<string, object>;
-                return (((Dictionary<string, object>)ls["profile"])["info_cache"]) as Dictionary<string, object>;
-            }
-            catch { return null; }
-        }
-
-        /// <summary>
-        /// A profile's display name with its account; the folder name when Local State has none.
-        /// </summary>
-        internal static string Ad(Dictionary<string, object> info, string k)
-        {
-            string ad = "";
-            object c;
-            if (info != null && info.TryGetValue(k, out c))
-            {
-                var m = c as Dictionary<string, object>;
-                ad = Str(m, "name");
-                string u = Str(m, "user_name");
-                // The account name is appended only when the profile name does not already
-                // contain it.
-                if (u.Length > 0 && !ad.Contains(u)) ad += " — " + u;
-            }
-            return ad.Length > 0 ? ad : k;
         }
 
         /// <summary>

@@ -34,7 +34,13 @@ namespace WelnoTec
             {
                 string kok = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), kk[1]);
                 if (!Directory.Exists(kok)) continue;
-                Dictionary<string, object> info = ChromeIceAktar.Bilgi(kok);
+                Dictionary<string, object> info = null;
+                try
+                {
+                    var ls = ChromeIceAktar.Json(Path.Combine(kok, "Local State")) as Dictionary<string, object>;
+                    info = ((Dictionary<string, object>)ls["profile"])["info_cache"] as Dictionary<string, object>;
+                }
+                catch { }
                 foreach (string dir in Directory.GetDirectories(kok))
                 {
                     string dosya = Path.Combine(dir, "History");
@@ -43,7 +49,11 @@ namespace WelnoTec
                     int n = 0;
                     try { n = Ac(dosya, c => Convert.ToInt32(Komut(c, "SELECT COUNT(*) FROM urls WHERE " + Http).ExecuteScalar())); }
                     catch { }
-                    list.Add(new Kaynak { Tarayici = kk[0], Ad = ChromeIceAktar.Ad(info, Path.GetFileName(dir)), Sayi = n, Dosya = dosya });
+                    // Local State'teki profil adı; yoksa klasörün adı.
+                    string k = Path.GetFileName(dir), ad = "";
+                    object p;
+                    if (info != null && info.TryGetValue(k, out p)) ad = ChromeIceAktar.Str(p as Dictionary<string, object>, "name");
+                    list.Add(new Kaynak { Tarayici = kk[0], Ad = ad.Length > 0 ? ad : k, Sayi = n, Dosya = dosya });
                 }
             }
             return list;

@@ -6,7 +6,7 @@ namespace WelnoTec
 {
     /// <summary>
     /// Açılır pencerelerin tabanı: kenarlıksız, köşeleri yuvarlak, host'un paletiyle; başka yere
-    /// tıklanınca ya da Esc ile kapanır ve kapanış anını host'a yazar.
+    /// tıklanınca ya da Esc ile kapanır; başka yere tıklanıp kapandığı anı host'a yazar.
     /// </summary>
     internal class Popup : Form
     {
@@ -62,22 +62,25 @@ namespace WelnoTec
             using (Pen pen = new Pen(P.Sep)) { e.Graphics.DrawRectangle(pen, 0, 0, Width - 1, Height - 1); }
         }
 
+        bool closing;
+
+        // Aynı tıklama (ör. "+") popup'ı yeniden açmasın diye an yazılır; kendi kapanışı yazmaz.
         protected override void OnDeactivate(EventArgs e)
         {
             base.OnDeactivate(e);
-            if (!IsDisposed) { Close(); }
+            if (!IsDisposed && !closing) { Host.PopupClosedAt = DateTime.Now; Close(); }
+        }
+
+        protected override void OnFormClosing(FormClosingEventArgs e)
+        {
+            closing = true;
+            base.OnFormClosing(e);
         }
 
         protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
         {
             if (keyData == Keys.Escape) { Close(); return true; }
             return base.ProcessCmdKey(ref msg, keyData);
-        }
-
-        protected override void OnFormClosed(FormClosedEventArgs e)
-        {
-            Host.PopupClosedAt = DateTime.Now;
-            base.OnFormClosed(e);
         }
     }
 }

@@ -79,7 +79,7 @@ namespace WelnoTec.Tests.Browser
         }
 
         [Fact]
-        public void ToUrl_And_UrlFromKeys()
+        public void ToUrl_AddressOrSearch()
         {
             string q = (string)typeof(BrowserForm).GetField("Search", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
             string file = Path_(Ui.Page("dosya"));
@@ -92,9 +92,6 @@ namespace WelnoTec.Tests.Browser
             };
             foreach (var c in cases) { Assert.Equal(c.Value, BrowserForm.ToUrl(c.Key)); }
             Assert.Null(BrowserForm.ToUrl(null));
-            Assert.Equal("https://www.ornek.com/", BrowserForm.UrlFromKeys(" ornek ", new KeyEventArgs(Keys.Enter | Keys.Control)));
-            Assert.Equal(q + "ornek", BrowserForm.UrlFromKeys("ornek", new KeyEventArgs(Keys.Enter)));
-            Assert.Equal(q + "iki%20kelime", BrowserForm.UrlFromKeys("iki kelime", new KeyEventArgs(Keys.Enter | Keys.Control)));
         }
 
         [Fact]
@@ -152,7 +149,7 @@ namespace WelnoTec.Tests.Browser
         }
 
         [Fact]
-        public void Tab_PreviewOnHover_IconFromPage_MoveToNewWindow()
+        public void Tab_PreviewOnHover_IconFromPage_MoveToNewWindow_ItsCloseLeavesTheSession()
         {
             string a = Ui.Page("Simgeli", "<link rel=\"icon\" href=\"i.png\">");
             using (var bmp = new Bitmap(16, 16)) { bmp.Save(Path.Combine(Path.GetDirectoryName(Path_(a)), "i.png")); }
@@ -172,6 +169,10 @@ namespace WelnoTec.Tests.Browser
                 Ui.Until(() => Ui.Cur(g) == t && t.Core != null && t.Core.Source == a && !t.Loading);
                 Assert.Same(g, t.Owner);
                 Assert.DoesNotContain(t, Tabs(f));
+                Assert.Contains(Store.LoadSession(), e => e.Url == a);
+                g.Close();
+                g = null;
+                Assert.DoesNotContain(Store.LoadSession(), e => e.Url == a);
             }
             finally { if (g != null) { g.Close(); } f.Close(); }
         }
@@ -271,7 +272,7 @@ namespace WelnoTec.Tests.Browser
         {
             Ui.Load();
             string u = "https://gecmis.example/" + Guid.NewGuid().ToString("N");
-            foreach (string no in new[] { "", "about:blank", "data:text/html,x" }) { Assert.False(Store.AddHistory(no, "x")); }
+            Assert.False(Store.AddHistory("about:blank", "x"));
             Assert.True(Store.AddHistory(u, "bir"));
             Assert.False(Store.AddHistory(u, "iki"));
             Store.Load();

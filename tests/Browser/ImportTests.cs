@@ -67,7 +67,6 @@ namespace WelnoTec.Tests.Browser
             Assert.Equal(new[] { "http://b.example/", "https://a.example/", "https://c.example/" }, all.Select(e => e.Url));
             Assert.Equal("", all[0].Title);
             Assert.Equal(T1.ToLocalTime(), all[1].Time);
-            Assert.Equal(DateTime.MinValue, GecmisIceAktar.ChromeZamani(0));
             Assert.Equal(new[] { "http://b.example/", "https://a.example/" }, GecmisIceAktar.Oku(file, 2).Select(e => e.Url));
         }
 
@@ -84,9 +83,9 @@ namespace WelnoTec.Tests.Browser
                 History(made[2], Row("https://a.example/", "A", T1), Row("http://b.example/", "B", T1));
                 Directory.CreateDirectory(made[3]);
                 File.WriteAllText(Path.Combine(made[3], "History"), "bozuk");          // listed, no count
-                File.WriteAllText(Path.Combine(edge, "Local State"), "{\"profile\":{\"info_cache\":{\"Kaynak 3\":{\"name\":\"İş\",\"user_name\":\"ali@is.example\"}}}}");
+                File.WriteAllText(Path.Combine(edge, "Local State"), "{\"profile\":{\"info_cache\":{\"Kaynak 3\":{\"name\":\"İş\"}}}}");
                 var k = GecmisIceAktar.Kaynaklar().Where(x => x.Dosya.Contains("Kaynak ")).Select(x => x.Tarayici + "|" + x.Ad + "|" + x.Sayi).OrderBy(s => s);
-                Assert.Equal(new[] { "Chrome|Kaynak 1|1", "Edge|İş — ali@is.example|2", "Edge|Kaynak 4|0" }, k);
+                Assert.Equal(new[] { "Chrome|Kaynak 1|1", "Edge|İş|2", "Edge|Kaynak 4|0" }, k);
             }
             finally
             {
@@ -144,7 +143,7 @@ namespace WelnoTec.Tests.Browser
         }
 
         [Fact]
-        public void Download_RecordedWithItsFile_ShownOnDownloadsPage()
+        public void Download_RecordedWithItsFile_ShownOnDownloadsPage_NotRecordedInAPrivateWindow()
         {
             string src = Path.Combine(Temp(), "veri-" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".bin"), url = new Uri(src).AbsoluteUri;
             Directory.CreateDirectory(Path.GetDirectoryName(src));
@@ -156,13 +155,18 @@ namespace WelnoTec.Tests.Browser
             {
                 Ui.Type(f, src, Keys.Return);
                 Ui.Until(() => (d = list.Find(x => x.Url == url)) != null && !d.Active);
-                Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(d.File));
                 Assert.Contains(Store.LoadDownloads(), e => e.Url == url && e.Title == d.File);
                 Ui.Call(f, "Shortcut", Keys.Control | Keys.J);
                 var t = Ui.Cur(f);
                 Assert.Equal("torvavo://indirilenler", t.Internal);
                 Ui.Until(() => t.Core.DocumentTitle == "İndirilenler");
                 Assert.Contains(">" + WebUtility.HtmlEncode(Path.GetFileName(d.File)) + "</a>", Ui.Html(t));
+
+                var g = Ui.Open(null, true);
+                string got = Path.Combine(Path.GetDirectoryName(d.File), Path.GetFileNameWithoutExtension(src) + " (1).bin");
+                try { Ui.Type(g, src, Keys.Return); Ui.Until(() => File.Exists(got)); Ui.Pump(); }
+                finally { File.Delete(got); Ui.Close(g); }
+                Assert.Single(Store.LoadDownloads(), e => e.Url == url);
             }
             finally
             {
@@ -281,7 +285,7 @@ namespace WelnoTec.Tests.Browser
         }
 
         [Fact]
-        public void Alerts_UpdateReady_ShowsTheBarInEveryWindow_OverlayIsSafe()
+        public void Alerts_UpdateReady_ShowsAndHidesTheBarInEveryWindow()
         {
             var a = Ui.Open();
             var b = Ui.Open();

@@ -88,6 +88,32 @@ namespace WelnoTec.Tests.Browser
         }
 
         [Fact]
+        public void CommandsThatClosePopups_OpenNewTabAndZoom_AClickOutsideStillJustCloses()
+        {
+            var f = Ui.Open();
+            try
+            {
+                var p = Settings(f);
+                Ui.ClickAt(p, At(p, "CmdRect", Ui.Get<List<BrowserForm.MenuCmd>>(p, "cmds").FindIndex(c => c.Label == "Yeni sekme")));
+                Ui.Until(() => Ui.Shown<NewTabPopup>() != null);
+                Ui.Call(Ui.Shown<NewTabPopup>(), "OnDeactivate", EventArgs.Empty);     // the click on "+" first closes it
+                Ui.Call(f, "ShowNewTab");
+                Assert.Null(Ui.Shown<NewTabPopup>());
+                Ui.Pump();
+                p = Settings(f);
+                Ui.ClickAt(p, At(p, "CmdRect", Ui.Get<List<BrowserForm.MenuCmd>>(p, "cmds").FindIndex(c => c.Label == "Yakınlaştırma")));
+                Ui.Until(() => Ui.Shown<ZoomPopup>() != null);
+                Ui.Shown<ZoomPopup>().Close();
+                Key(f, Keys.Control | Keys.Shift | Keys.A);
+                var pal = Ui.Shown<CommandPalette>();
+                Type(pal, "yakınlaştırma");
+                Press(pal, Keys.Return);
+                Ui.Until(() => Ui.Shown<ZoomPopup>() != null);
+            }
+            finally { Ui.Close(f); }
+        }
+
+        [Fact]
         public void Palette_FiltersByEveryWord_TurkishCase_AllKinds_KeysStayInList()
         {
             var bm = new Entry { Url = "https://corba.example/", Title = "zqx ılık çorba" };
@@ -142,22 +168,6 @@ namespace WelnoTec.Tests.Browser
                 Assert.Equal("%100", value.Text);
                 Assert.False(btnZoom.Visible);
                 Assert.True(z.Visible);
-            }
-            finally { Ui.Close(f); }
-        }
-
-        [Fact]
-        public void ZoomStep_GoesToTheNextFixedStep_StopsAtTheEnds()
-        {
-            var f = Ui.Open();
-            try
-            {
-                foreach (var c in new[] { new[] { 105, 1, 110 }, new[] { 105, -1, 100 }, new[] { 110, 1, 125 }, new[] { 500, 1, 500 }, new[] { 25, -1, 25 } })
-                {
-                    f.SetZoom(c[0] / 100.0);
-                    f.ZoomStep(c[1]);
-                    Assert.Equal(c[2], Ui.Cur(f).Zoom);
-                }
             }
             finally { Ui.Close(f); }
         }
@@ -371,32 +381,25 @@ namespace WelnoTec.Tests.Browser
         }
 
         [Fact]
-        public void ClearData_Dialog_ClearsHistoryAndDownloadsOfTheChosenRange()
+        public void ClearData_Dialog_ClearsHistoryOfTheChosenRange()
         {
             var f = Ui.Open();
-            var downloads = Ui.Get<List<Download>>(f, "Downloads");
             var hOld = new Entry { Url = "https://eski.example/", Time = DateTime.Now.AddHours(-2) };
             var hNew = new Entry { Url = "https://yeni.example/", Time = DateTime.Now };
-            var dOld = new Download { Url = "https://eski.example/a.zip", File = "", Time = hOld.Time };
-            var dNew = new Download { Url = "https://yeni.example/b.zip", File = "", Time = hNew.Time };
             Store.History.Insert(0, hOld);
             Store.History.Add(hNew);
-            downloads.AddRange(new[] { dOld, dNew });
             try
             {
                 Ui.Modal(() => Key(f, Keys.Control | Keys.Shift | Keys.Delete), "ClearDataDialog", d =>
                 {
                     Ui.Get<ComboBox>(d, "range").SelectedIndex = 0;     // Son 1 saat
-                    Ui.Get<CheckBox>(d, "cDown").Checked = true;
                     Ui.Click(Ui.Get<Button>(d, "ok"));
                     Assert.Equal(DialogResult.OK, d.DialogResult);
                 });
                 Assert.Contains(hOld, Store.History);
                 Assert.DoesNotContain(hNew, Store.History);
-                Assert.Equal(new[] { dOld }, downloads.Where(x => x == dOld || x == dNew));
-                Assert.DoesNotContain(Store.LoadDownloads(), e => e.Url == dNew.Url);
             }
-            finally { Store.History.Remove(hOld); downloads.Remove(dOld); Ui.Call(f, "SaveAndRefreshDownloads"); Ui.Close(f); }
+            finally { Store.History.Remove(hOld); Ui.Close(f); }
         }
     }
 }

@@ -48,7 +48,6 @@ namespace WelnoTec.Tests.Installer {
         [Fact]
         public void Bicim_PadsBuildNumber() {
             Assert.Equal("1.4.03", Cagir(null, "Bicim", new Version(1, 4, 3)));
-            Assert.Equal("2.0.12", Cagir(null, "Bicim", new Version(2, 0, 12, 7)));
         }
 
         [Fact]

@@ -28,16 +28,13 @@ namespace Microsoft.Web.WebView2.Core
         {
             public string Uri, Html = "", FileName;
             public Stream Body;
-            public long? Length;
             public bool Ok;
-            public int Status;
-            public CoreWebView2WebErrorStatus Error;
         }
 
         readonly WinForms.WebView2 view;
         readonly SynchronizationContext ui;
         readonly List<Page> history = new List<Page>();
-        readonly List<KeyValuePair<string, CoreWebView2WebResourceContext>> filters = new List<KeyValuePair<string, CoreWebView2WebResourceContext>>();
+        readonly List<string> filters = new List<string>();
         readonly List<string> scripts = new List<string>();
         int index = -1;
         ulong lastId, loading;      // loading: the id of the navigation in progress, 0 when none
@@ -112,10 +109,10 @@ namespace Microsoft.Web.WebView2.Core
             ulong id = loading = ++lastId;
             Post(() =>
             {
-                var a = new CoreWebView2NavigationStartingEventArgs(page.Uri, id);
+                var a = new CoreWebView2NavigationStartingEventArgs(page.Uri);
                 NavigationStarting?.Invoke(this, a);
                 if (loading != id) return;      // stopped or replaced meanwhile: its end is already posted
-                if (a.Cancel) { loading = 0; Completed(false, id, 0, CoreWebView2WebErrorStatus.OperationCanceled); return; }
+                if (a.Cancel) { loading = 0; Completed(false); return; }
                 Load(page, target, id);
             });
         }
@@ -124,10 +121,9 @@ namespace Microsoft.Web.WebView2.Core
         void Abort()
         {
             if (loading == 0) return;
-            ulong id = loading;
             loading = 0;
             if (request != null) { request.Abort(); request = null; }
-            Post(() => Completed(false, id, 0, CoreWebView2WebErrorStatus.OperationCanceled));
+            Post(() => Completed(false));
         }
 
         async void Load(Page page, int target, ulong id)
@@ -150,7 +146,7 @@ namespace Microsoft.Web.WebView2.Core
                     if (!File.Exists(path)) return r;
                     r.Ok = true;
                     if (IsPage(path, null, false)) r.Html = File.ReadAllText(path);
-                    else { r.Body = File.OpenRead(path); r.Length = r.Body.Length; r.FileName = Path.GetFileName(path); }
+                    else { r.Body = File.OpenRead(path); r.FileName = Path.GetFileName(path); }
                 }
                 else if (u.Scheme == "http" || u.Scheme == "https")
                 {
@@ -161,8 +157,7 @@ namespace Microsoft.Web.WebView2.Core
                     try { resp = (HttpWebResponse)await req.GetResponseAsync().ConfigureAwait(false); }
                     catch (WebException e) when (e.Response is HttpWebResponse) { resp = (HttpWebResponse)e.Response; }
                     r.Uri = resp.ResponseUri.AbsoluteUri;
-                    r.Status = (int)resp.StatusCode;
-                    r.Ok = r.Status < 400;
+                    r.Ok = (int)resp.StatusCode < 400;
                     if (!r.Ok || IsPage(resp.ResponseUri.AbsolutePath, resp.ContentType, true))
                     {
                         using (resp)
@@ -172,13 +167,11 @@ namespace Microsoft.Web.WebView2.Core
                     else
                     {
                         r.Body = resp.GetResponseStream();
-                        r.Length = resp.ContentLength >= 0 ? resp.ContentLength : (long?)null;
                         Match m = Regex.Match(resp.Headers["Content-Disposition"] ?? "", "filename=\"?([^\";]+)");
                         r.FileName = m.Success ? m.Groups[1].Value : Path.GetFileName(Uri.UnescapeDataString(resp.ResponseUri.AbsolutePath));
                     }
                 }
             }
-            catch (WebException e) { r.Ok = false; r.Error = ErrorOf(e.Status); }
             catch (Exception) { r.Ok = false; }
             return r;
         }
@@ -193,7 +186,7 @@ namespace Microsoft.Web.WebView2.Core
             if (r.Body != null)
             {
                 Download(r);
-                Completed(false, id, r.Status, CoreWebView2WebErrorStatus.ConnectionAborted);
+                Completed(false);
                 return;
             }
             if (target >= 0) index = target;
@@ -207,17 +200,17 @@ namespace Microsoft.Web.WebView2.Core
             DocumentTitle = Title(r.Html);
             FaviconUri = Icon(r.Html, r.Uri);
             view.Invalidate();
-            SourceChanged?.Invoke(this, new CoreWebView2SourceChangedEventArgs(true));
+            SourceChanged?.Invoke(this, new CoreWebView2SourceChangedEventArgs());
             HistoryChanged?.Invoke(this, EventArgs.Empty);
             DocumentTitleChanged?.Invoke(this, EventArgs.Empty);
             if (filters.Count > 0) RequestResources(r.Html, r.Uri);
-            Completed(r.Ok, id, r.Status, r.Error);
+            Completed(r.Ok);
             FaviconChanged?.Invoke(this, EventArgs.Empty);
         }
 
-        void Completed(bool ok, ulong id, int status, CoreWebView2WebErrorStatus error)
+        void Completed(bool ok)
         {
-            NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(ok, id, status, error));
+            NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(ok));
         }
 
         void Post(Action a) { ui.Post(_ => { if (!closed) a(); }, null); }
@@ -232,11 +225,8 @@ namespace Microsoft.Web.WebView2.Core
 
         void Download(Result r)
         {
-            var op = new CoreWebView2DownloadOperation(r.Uri, r.Length, FreePath(r.FileName), ui);
-            var a = new CoreWebView2DownloadStartingEventArgs(op);
-            DownloadStarting?.Invoke(this, a);
-            if (a.Cancel || string.IsNullOrEmpty(a.ResultFilePath)) { r.Body.Dispose(); return; }
-            op.ResultFilePath = Path.GetFullPath(a.ResultFilePath);
+            var op = new CoreWebView2DownloadOperation(r.Uri, FreePath(r.FileName), ui);
+            DownloadStarting?.Invoke(this, new CoreWebView2DownloadStartingEventArgs(op));
             op.Start(r.Body);
         }
 
@@ -254,15 +244,10 @@ namespace Microsoft.Web.WebView2.Core
 
         // --- resource requests ---
 
-        public void AddWebResourceRequestedFilter(string uri, CoreWebView2WebResourceContext resourceContext)
-        {
-            filters.Add(new KeyValuePair<string, CoreWebView2WebResourceContext>(uri, resourceContext));
-        }
+        // The browser adds only "*" for every kind, so a filter here stands for all requests.
+        public void AddWebResourceRequestedFilter(string uri, CoreWebView2WebResourceContext resourceContext) { filters.Add(uri); }
 
-        public void RemoveWebResourceRequestedFilter(string uri, CoreWebView2WebResourceContext resourceContext)
-        {
-            filters.Remove(new KeyValuePair<string, CoreWebView2WebResourceContext>(uri, resourceContext));
-        }
+        public void RemoveWebResourceRequestedFilter(string uri, CoreWebView2WebResourceContext resourceContext) { filters.Remove(uri); }
 
         // The stand-in fetches no subresources: it only asks the handlers about every src= of the page.
         void RequestResources(string html, string baseUri)
@@ -270,28 +255,7 @@ namespace Microsoft.Web.WebView2.Core
             foreach (Match m in TagRx.Matches(html))
             {
                 string uri = Resolve(baseUri, Attr(m.Groups[2].Value, "src"));
-                if (uri.Length == 0) continue;
-                CoreWebView2WebResourceContext ctx = ContextOf(m.Groups[1].Value.ToLowerInvariant());
-                if (!filters.Exists(f => (f.Value == CoreWebView2WebResourceContext.All || f.Value == ctx) && Matches(f.Key, uri))) continue;
-                WebResourceRequested?.Invoke(this, new CoreWebView2WebResourceRequestedEventArgs(uri, ctx));
-            }
-        }
-
-        static bool Matches(string pattern, string uri)
-        {
-            string rx = "^" + Regex.Escape(pattern).Replace(@"\*", ".*").Replace(@"\?", ".") + "$";
-            return Regex.IsMatch(uri, rx, RegexOptions.IgnoreCase);
-        }
-
-        static CoreWebView2WebResourceContext ContextOf(string tag)
-        {
-            switch (tag)
-            {
-                case "img": return CoreWebView2WebResourceContext.Image;
-                case "script": return CoreWebView2WebResourceContext.Script;
-                case "iframe": case "frame": return CoreWebView2WebResourceContext.Document;
-                case "video": case "audio": case "source": case "track": return CoreWebView2WebResourceContext.Media;
-                default: return CoreWebView2WebResourceContext.Other;
+                if (uri.Length > 0) WebResourceRequested?.Invoke(this, new CoreWebView2WebResourceRequestedEventArgs(uri));
             }
         }
 
@@ -309,19 +273,6 @@ namespace Microsoft.Web.WebView2.Core
             Match m = Regex.Match(contentType ?? "", @"charset=""?([\w-]+)", RegexOptions.IgnoreCase);
             try { return m.Success ? Encoding.GetEncoding(m.Groups[1].Value) : Encoding.UTF8; }
             catch (ArgumentException) { return Encoding.UTF8; }
-        }
-
-        static CoreWebView2WebErrorStatus ErrorOf(WebExceptionStatus s)
-        {
-            switch (s)
-            {
-                case WebExceptionStatus.NameResolutionFailure: return CoreWebView2WebErrorStatus.HostNameNotResolved;
-                case WebExceptionStatus.ConnectFailure: return CoreWebView2WebErrorStatus.CannotConnect;
-                case WebExceptionStatus.Timeout: return CoreWebView2WebErrorStatus.Timeout;
-                case WebExceptionStatus.RequestCanceled: return CoreWebView2WebErrorStatus.OperationCanceled;
-                case WebExceptionStatus.TrustFailure: return CoreWebView2WebErrorStatus.CertificateIsInvalid;
-                default: return CoreWebView2WebErrorStatus.Unknown;
-            }
         }
 
         static string Title(string html)

@@ -10,11 +10,7 @@ namespace Microsoft.Web.WebView2.Core
 {
     public class CoreWebView2EnvironmentOptions
     {
-        public CoreWebView2EnvironmentOptions(string additionalBrowserArguments = null, string language = null)
-        {
-            AdditionalBrowserArguments = additionalBrowserArguments; Language = language;
-        }
-        public string AdditionalBrowserArguments { get; set; }
+        public CoreWebView2EnvironmentOptions(string additionalBrowserArguments = null) { }
         public string Language { get; set; }
     }
 
@@ -45,7 +41,6 @@ namespace Microsoft.Web.WebView2.Core
         public bool IsStatusBarEnabled { get; set; } = true;
         public bool IsPasswordAutosaveEnabled { get; set; }
         public bool IsGeneralAutofillEnabled { get; set; } = true;
-        public bool AreDevToolsEnabled { get; set; } = true;
     }
 
     public class CoreWebView2Environment
@@ -53,15 +48,11 @@ namespace Microsoft.Web.WebView2.Core
         // Profiles are shared by every core of this environment that names the same one.
         readonly Dictionary<string, CoreWebView2Profile> profiles = new Dictionary<string, CoreWebView2Profile>();
 
-        CoreWebView2Environment(CoreWebView2EnvironmentOptions options) { Options = options; }
-
-        internal CoreWebView2EnvironmentOptions Options { get; }
-
         public static Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder = null,
             string userDataFolder = null, CoreWebView2EnvironmentOptions options = null)
         {
             if (!string.IsNullOrEmpty(userDataFolder)) Directory.CreateDirectory(userDataFolder);
-            return Task.FromResult(new CoreWebView2Environment(options ?? new CoreWebView2EnvironmentOptions()));
+            return Task.FromResult(new CoreWebView2Environment());
         }
 
         public CoreWebView2FindOptions CreateFindOptions() { return new CoreWebView2FindOptions(); }
@@ -70,7 +61,7 @@ namespace Microsoft.Web.WebView2.Core
 
         public CoreWebView2WebResourceResponse CreateWebResourceResponse(Stream content, int statusCode, string reasonPhrase, string headers)
         {
-            return new CoreWebView2WebResourceResponse(content, statusCode, reasonPhrase, headers);
+            return new CoreWebView2WebResourceResponse();
         }
 
         internal CoreWebView2Profile Profile(CoreWebView2ControllerOptions options)
@@ -79,7 +70,7 @@ namespace Microsoft.Web.WebView2.Core
             bool priv = options != null && options.IsInPrivateModeEnabled;
             string key = (priv ? "inprivate:" : "") + name;
             CoreWebView2Profile p;
-            if (!profiles.TryGetValue(key, out p)) profiles[key] = p = new CoreWebView2Profile(name, priv);
+            if (!profiles.TryGetValue(key, out p)) profiles[key] = p = new CoreWebView2Profile(name);
             return p;
         }
     }
@@ -99,10 +90,9 @@ namespace Microsoft.Web.WebView2.Core
     {
         readonly List<CoreWebView2PermissionSetting> permissions = new List<CoreWebView2PermissionSetting>();
 
-        internal CoreWebView2Profile(string name, bool inPrivate) { ProfileName = name; IsInPrivateModeEnabled = inPrivate; }
+        internal CoreWebView2Profile(string name) { ProfileName = name; }
 
         public string ProfileName { get; }
-        public bool IsInPrivateModeEnabled { get; }
         public CoreWebView2PreferredColorScheme PreferredColorScheme { get; set; }
 
         // The stand-in keeps no browsing data, so there is nothing to clear.

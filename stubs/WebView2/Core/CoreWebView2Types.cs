@@ -24,12 +24,6 @@ namespace Microsoft.Web.WebView2.Core
     public enum CoreWebView2ServerCertificateErrorAction { AlwaysAllow, Cancel, Default }
     public enum CoreWebView2DownloadState { InProgress, Interrupted, Completed }
 
-    public enum CoreWebView2WebErrorStatus
-    {
-        Unknown, CertificateIsInvalid, Timeout, HostNameNotResolved, CannotConnect,
-        OperationCanceled, ConnectionAborted
-    }
-
     [Flags]
     public enum CoreWebView2BrowsingDataKinds
     {
@@ -38,28 +32,20 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2NavigationStartingEventArgs : EventArgs
     {
-        internal CoreWebView2NavigationStartingEventArgs(string uri, ulong id) { Uri = uri; NavigationId = id; }
+        internal CoreWebView2NavigationStartingEventArgs(string uri) { Uri = uri; }
         public string Uri { get; }
-        public ulong NavigationId { get; }
         public bool Cancel { get; set; }
     }
 
     public class CoreWebView2NavigationCompletedEventArgs : EventArgs
     {
-        internal CoreWebView2NavigationCompletedEventArgs(bool ok, ulong id, int status, CoreWebView2WebErrorStatus error)
-        {
-            IsSuccess = ok; NavigationId = id; HttpStatusCode = status; WebErrorStatus = error;
-        }
+        internal CoreWebView2NavigationCompletedEventArgs(bool ok) { IsSuccess = ok; }
         public bool IsSuccess { get; }
-        public ulong NavigationId { get; }
-        public int HttpStatusCode { get; }
-        public CoreWebView2WebErrorStatus WebErrorStatus { get; }
     }
 
     public class CoreWebView2SourceChangedEventArgs : EventArgs
     {
-        internal CoreWebView2SourceChangedEventArgs(bool isNew) { IsNewDocument = isNew; }
-        public bool IsNewDocument { get; }
+        internal CoreWebView2SourceChangedEventArgs() { }
     }
 
     public class CoreWebView2WebResourceRequest
@@ -70,25 +56,13 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2WebResourceResponse
     {
-        internal CoreWebView2WebResourceResponse(Stream content, int status, string reason, string headers)
-        {
-            Content = content; StatusCode = status; ReasonPhrase = reason; Headers = headers;
-        }
-        public Stream Content { get; }
-        public int StatusCode { get; }
-        public string ReasonPhrase { get; }
-        public string Headers { get; }
+        internal CoreWebView2WebResourceResponse() { }
     }
 
     public class CoreWebView2WebResourceRequestedEventArgs : EventArgs
     {
-        internal CoreWebView2WebResourceRequestedEventArgs(string uri, CoreWebView2WebResourceContext ctx)
-        {
-            Request = new CoreWebView2WebResourceRequest(uri); ResourceContext = ctx;
-        }
+        internal CoreWebView2WebResourceRequestedEventArgs(string uri) { Request = new CoreWebView2WebResourceRequest(uri); }
         public CoreWebView2WebResourceRequest Request { get; }
-        public CoreWebView2WebResourceContext ResourceContext { get; }
-        // A handler that sets a response answers the request itself: the stand-in counts it as blocked.
         public CoreWebView2WebResourceResponse Response { get; set; }
     }
 
@@ -97,7 +71,6 @@ namespace Microsoft.Web.WebView2.Core
         internal CoreWebView2NewWindowRequestedEventArgs(string uri) { Uri = uri; }
         public string Uri { get; }
         public bool Handled { get; set; }
-        public CoreWebView2 NewWindow { get; set; }
     }
 
     public class CoreWebView2ServerCertificateErrorDetectedEventArgs : EventArgs
@@ -112,29 +85,24 @@ namespace Microsoft.Web.WebView2.Core
             DownloadOperation = op; ResultFilePath = op.ResultFilePath;
         }
         public CoreWebView2DownloadOperation DownloadOperation { get; }
-        public string ResultFilePath { get; set; }
-        public bool Cancel { get; set; }
-        public bool Handled { get; set; }
+        public string ResultFilePath { get; }
     }
 
-    // One download: the body is copied to ResultFilePath on a worker thread, and every change of
-    // BytesReceived and State is made and announced on the UI thread.
+    // One download: the body is copied to ResultFilePath on a worker thread, and the change of
+    // State is made and announced on the UI thread.
     public class CoreWebView2DownloadOperation
     {
         readonly SynchronizationContext ui;
 
-        internal CoreWebView2DownloadOperation(string uri, long? total, string path, SynchronizationContext ui)
+        internal CoreWebView2DownloadOperation(string uri, string path, SynchronizationContext ui)
         {
-            Uri = uri; TotalBytesToReceive = total; ResultFilePath = path; this.ui = ui;
+            Uri = uri; ResultFilePath = path; this.ui = ui;
         }
 
         public string Uri { get; }
-        public string ResultFilePath { get; internal set; }
+        public string ResultFilePath { get; }
         public CoreWebView2DownloadState State { get; private set; } = CoreWebView2DownloadState.InProgress;
-        public long BytesReceived { get; private set; }
-        public long? TotalBytesToReceive { get; }
         public event EventHandler<object> StateChanged;
-        public event EventHandler<object> BytesReceivedChanged;
 
         internal void Start(Stream body)
         {
@@ -147,16 +115,7 @@ namespace Microsoft.Web.WebView2.Core
                     using (body)
                     using (FileStream file = File.Create(ResultFilePath))
                     {
-                        byte[] buf = new byte[81920];
-                        long done = 0;
-                        int n;
-                        while ((n = body.Read(buf, 0, buf.Length)) > 0)
-                        {
-                            file.Write(buf, 0, n);
-                            done += n;
-                            long now = done;
-                            ui.Post(_ => { BytesReceived = now; BytesReceivedChanged?.Invoke(this, null); }, null);
-                        }
+                        body.CopyTo(file);
                     }
                 }
                 catch (Exception) { end = CoreWebView2DownloadState.Interrupted; }

@@ -54,15 +54,14 @@ namespace Microsoft.Web.WebView2.WinForms
         }
 
         // The core's events are posted to the WinForms context of the thread that makes it.
-        public async Task EnsureCoreWebView2Async(CoreWebView2Environment environment = null, CoreWebView2ControllerOptions controllerOptions = null)
+        public Task EnsureCoreWebView2Async(CoreWebView2Environment environment, CoreWebView2ControllerOptions controllerOptions = null)
         {
-            if (CoreWebView2 != null) return;
-            if (environment == null) environment = await CoreWebView2Environment.CreateAsync();
-            if (CoreWebView2 != null) return;
+            if (CoreWebView2 != null) return Task.CompletedTask;
             SynchronizationContext ui = SynchronizationContext.Current as WindowsFormsSynchronizationContext
                 ?? new WindowsFormsSynchronizationContext();
             CoreWebView2 = new CoreWebView2(this, environment.Profile(controllerOptions), ui);
             Invalidate();
+            return Task.CompletedTask;
         }
 
         protected override void OnPaint(PaintEventArgs e)
