@@ -186,6 +186,13 @@ namespace WelnoTec
             if (tabs.Count == 0) { NewTab(Home); }
         }
 
+        // Sekmenin oturumda ve kapatılanlarda tutulan adresi; iç sayfa ve boş sekme için null.
+        static string KeptUrl(Tab t)
+        {
+            string url = t.Core != null ? t.Core.Source : t.Pending;
+            return t.Internal == null && !string.IsNullOrEmpty(url) && url != Home ? url : null;
+        }
+
         void SaveOpen()
         {
             if (priv) { return; }
@@ -195,8 +202,8 @@ namespace WelnoTec
                 if (w.priv) { continue; }
                 foreach (Tab t in w.tabs)
                 {
-                    string url = t.Core != null ? t.Core.Source : t.Pending;
-                    if (t.Internal == null && !string.IsNullOrEmpty(url) && url != Home) { list.Add(new Entry { Time = DateTime.Now, Url = url, Title = t.Title }); }
+                    string url = KeptUrl(t);
+                    if (url != null) { list.Add(new Entry { Time = DateTime.Now, Url = url, Title = t.Title }); }
                 }
             }
             Store.SaveSession(list);

@@ -224,7 +224,6 @@ namespace WelnoTec
         {
             if (quitting || windows.Count > 1 || !WaKeepAliveOn || !apps.Exists(a => a.Wa) || e.CloseReason != CloseReason.UserClosing) { return false; }
             e.Cancel = true;
-            if (!priv) { SaveWindow(); }
             Hide();
             ContextMenuStrip m = new ContextMenuStrip { Font = uiFont, ShowImageMargin = false };
             m.Items.Add("torvavo'yu göster", null, delegate { FromTray(); });
