@@ -145,6 +145,7 @@ namespace CalraLor {
                         using (var b = new System.Drawing.Drawing2D.LinearGradientBrush(dalga, Color.FromArgb(0, 255, 255, 255), Color.FromArgb(0, 255, 255, 255), 0F))
                         { b.InterpolationColors = new System.Drawing.Drawing2D.ColorBlend { Colors = new[] { Color.FromArgb(0, 255, 255, 255), Color.FromArgb(120, 255, 255, 255), Color.FromArgb(0, 255, 255, 255) }, Positions = new[] { 0, .5F, 1 } }; g.FillRectangle(b, dalga); }
                         g.Clip = kirp;
+                        kirp.Dispose();
                     }
                 }
             }
