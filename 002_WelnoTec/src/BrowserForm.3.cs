@@ -273,9 +273,11 @@ namespace WelnoTec
                 // a tab icon.
                 if (data.Length > 524288) return null;
                 Image img = Image.FromStream(new MemoryStream(data));
-                // Only animated images are kept here; a still GIF returns null so the PNG path and
-                // the icon cache handle it instead.
-                return ImageAnimator.CanAnimate(img) ? img : null;
+                // Only animated images are kept here; a still GIF is released and null returned, so
+                // the PNG path and the icon cache handle it instead.
+                if (ImageAnimator.CanAnimate(img)) return img;
+                img.Dispose();
+                return null;
             }
         }
     }

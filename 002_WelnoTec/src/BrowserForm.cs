@@ -292,7 +292,7 @@ namespace WelnoTec
         // Menü dişlinin altından açılır.
         void ShowUnderGear(ContextMenuStrip m)
         {
-            m.Closed += delegate { PopupClosedAt = DateTime.Now; };
+            m.Closed += delegate { PopupClosedAt = DateTime.Now; m.BeginInvoke((Action)m.Dispose); };
             m.Show(btnGear, new Point(btnGear.Width - m.PreferredSize.Width, btnGear.Height));
         }
 

@@ -46,7 +46,8 @@ namespace WelnoTec
                     // The bytes are read into memory and copied into a new Bitmap, so the cache
                     // file is not left locked and can be overwritten later.
                     using (var ms = new MemoryStream(File.ReadAllBytes(f)))
-                        img = new Bitmap(Image.FromStream(ms));
+                    using (var src = Image.FromStream(ms))
+                        img = new Bitmap(src);
                     mem[host] = img;
                     return img;
                 }
@@ -89,7 +90,7 @@ namespace WelnoTec
                     // ICO: 00 00 01 00 — 64 piksele en yakın boyut seçilir
                     if (d[0] == 0 && d[1] == 0 && d[2] == 1)
                         using (var ico = new Icon(ms, 64, 64)) return ico.ToBitmap();
-                    return new Bitmap(Image.FromStream(ms));
+                    using (var src = Image.FromStream(ms)) return new Bitmap(src);
                 }
             }
             catch { return null; }
@@ -122,7 +123,7 @@ namespace WelnoTec
                 // An empty stream returns null before decoding is tried.
                 if (ms.Length == 0) return null;
                 ms.Position = 0;
-                try { return new Bitmap(Image.FromStream(ms)); }
+                try { using (var src = Image.FromStream(ms)) return new Bitmap(src); }
                 catch { return null; }
             }
         }
