@@ -298,8 +298,10 @@ namespace WelnoTec.Tests.Browser
 
                 Store.Bookmarks = new List<Entry>();
                 menu();
-                Assert.False(Ui.Menu().Items[0].Enabled);
-                Ui.Menu().Close();
+                var empty = Ui.Menu();
+                Assert.False(empty.Items[0].Enabled);
+                empty.Close();
+                Ui.Until(() => empty.IsDisposed);
                 Store.Bookmarks = new List<Entry> { new Entry { Url = a, Title = "Kök", Folder = "" }, new Entry { Url = b, Title = "Derin", Folder = "İş › Proje" } };
                 menu();
                 var m = Ui.Menu();
