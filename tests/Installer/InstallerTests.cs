@@ -22,7 +22,7 @@ namespace WelnoTec.Tests.Installer {
         // tests/bin/<Configuration>/net48/ → the repository root, and the browser's output of the same configuration.
         static readonly string Burasi = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/', '\\');
         static readonly string Kok = Path.GetFullPath(Path.Combine(Burasi, "..", "..", "..", ".."));
-        static string Cikti => Path.Combine(Kok, "002_WelnoTec", "bin", Path.GetFileName(Path.GetDirectoryName(Burasi)), "net48");
+        static string Cikti => Path.Combine(Kok, "WelnoTec", "bin", Path.GetFileName(Path.GetDirectoryName(Burasi)), "net48");
         static string Gecici() { string d = Path.Combine(Path.GetTempPath(), "kurulum-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(d); return d; }
 
         [Fact]
@@ -72,7 +72,7 @@ namespace WelnoTec.Tests.Installer {
                 Cagir(p, "DosyalariAc");
                 var kaynaklar = typeof(Pencere).Assembly.GetManifestResourceNames().Where(k => k.StartsWith("dosya/")).ToArray();
                 var dosyalar = Directory.GetFiles(Cikti).Where(f => !f.EndsWith(".pdb") && !f.EndsWith(".xml")).ToList();
-                dosyalar.Add(Path.Combine(Kok, "001_CalraLor", "kaldir.ps1"));
+                dosyalar.Add(Path.Combine(Kok, "CalraLor", "kaldir.ps1"));
                 Assert.Equal(dosyalar.Select(Path.GetFileName).OrderBy(s => s), kaynaklar.Select(k => k.Substring(6)).OrderBy(s => s));
                 foreach (var ad in new[] { "torvavo.exe", "torvavo.exe.config", "kaldir.ps1", "Phosphor.ttf", "Phosphor-Fill.ttf", "libwin32stub.so" })
                     Assert.Contains(ad, kaynaklar.Select(k => k.Substring(6)));
