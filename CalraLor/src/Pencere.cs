@@ -203,10 +203,10 @@ namespace CalraLor {
         /// really is.
         /// </summary>
         static string Tasi(string yeni, string eski) {
-            bool varYuruyor = Directory.Exists(Path.Combine(eski, "profil")) || File.Exists(Path.Combine(eski, "yerimleri.tsv"));
+            bool eskiVarMi = Directory.Exists(Path.Combine(eski, "profil")) || File.Exists(Path.Combine(eski, "yerimleri.tsv"));
             // Does nothing when there is no old profile or bookmarks file, or when the marker file
             // shows a move already happened. This makes reruns and updates skip the move.
-            if (!varYuruyor || File.Exists(Path.Combine(yeni, "tasindi.txt"))) return yeni;
+            if (!eskiVarMi || File.Exists(Path.Combine(yeni, "tasindi.txt"))) return yeni;
             for (int s = 0; ; s++) {
                 try {
                     // Any existing new folder is renamed aside with a timestamp rather than
@@ -374,6 +374,6 @@ namespace CalraLor {
         /// <summary>
         /// dwLength must equal the struct size. Two 4-byte fields plus seven 8-byte fields make 64.
         /// </summary>
-        [StructLayout(LayoutKind.Sequential)] class MEMORYSTATUSEX { public uint dwLength = 64; public uint dwMemoryLoad; public ulong ullTotalPhys, ullAvailPhys, a, b, c, d, e; }
+        [StructLayout(LayoutKind.Sequential)] class MEMORYSTATUSEX { public uint dwLength = 64; public uint dwMemoryLoad; public ulong ullTotalPhys, ullAvailPhys, ullTotalPageFile, ullAvailPageFile, ullTotalVirtual, ullAvailVirtual, ullAvailExtendedVirtual; }
     }
 }

@@ -67,7 +67,7 @@ namespace WelnoTec
             bool normal = Zoom() == 1.0;
             btnZoom.Visible = !normal;
             btnZoom.Text = normal ? "" : ZoomText(Zoom());
-            if (zoomPopup != null && !zoomPopup.IsDisposed) { zoomPopup.Refresh2(); }
+            if (zoomPopup != null && !zoomPopup.IsDisposed) { zoomPopup.UpdateValue(); }
         }
 
         void ShowZoom(Control anchor)

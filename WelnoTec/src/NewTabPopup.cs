@@ -47,7 +47,7 @@ namespace WelnoTec
             g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
             Row(g, BlankRect(), hover == 0);
             BrowserForm.DrawIcon(g, "\uE3D4", Host.IconSmall, new Rectangle(S(20), S(12), S(24), S(RowH + 2)), BrowserForm.CAccent);
-            Text2(g, "Boş sekme", Font, new Rectangle(S(52), S(12), Width - S(64), S(RowH + 2)), P.Text);
+            DrawTextLine(g, "Boş sekme", Font, new Rectangle(S(52), S(12), Width - S(64), S(RowH + 2)), P.Text);
             for (int i = 0; i < Store.Gruplar.Count; i++)
             {
                 Grup gr = Store.Gruplar[i];
@@ -56,7 +56,7 @@ namespace WelnoTec
                 string glyph;
                 BrowserForm.DrawIcon(g, Icons.TryGetValue(gr.Ikon ?? "", out glyph) ? glyph : "\uE24A", Host.IconSmall,
                     new Rectangle(r.X + S(6), r.Y, S(24), r.Height), i == group ? BrowserForm.CAccent : P.Muted);
-                Text2(g, gr.Ad, Font, new Rectangle(r.X + S(36), r.Y, r.Width - S(40), r.Height), P.Text);
+                DrawTextLine(g, gr.Ad, Font, new Rectangle(r.X + S(36), r.Y, r.Width - S(40), r.Height), P.Text);
             }
             List<Entry> sites = Sites();
             for (int i = 0; i < sites.Count; i++)
@@ -67,7 +67,7 @@ namespace WelnoTec
                 Rectangle ic = new Rectangle(r.X + S(9), r.Y + (r.Height - S(16)) / 2, S(16), S(16));
                 if (icon != null) { g.DrawImage(icon, ic); }
                 else { BrowserForm.DrawIcon(g, "\uE288", Host.IconSmall, ic, P.Muted); }
-                Text2(g, sites[i].Title, Font, new Rectangle(r.X + S(34), r.Y, r.Width - S(38), r.Height), P.Text);
+                DrawTextLine(g, sites[i].Title, Font, new Rectangle(r.X + S(34), r.Y, r.Width - S(38), r.Height), P.Text);
             }
             base.OnPaint(e);
         }

@@ -40,7 +40,7 @@ namespace WelnoTec
         }
 
         /// <summary>Tek satır, sığmazsa üç nokta, & işareti olduğu gibi, dikeyde ortalı.</summary>
-        protected void Text2(Graphics g, string text, Font font, Rectangle r, Color c, TextFormatFlags flags = default)
+        protected void DrawTextLine(Graphics g, string text, Font font, Rectangle r, Color c, TextFormatFlags flags = default)
         {
             TextRenderer.DrawText(g, text, font, r, c, flags | TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis
                 | TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter);

@@ -86,14 +86,14 @@ internal class SettingsPopup : Popup
         // Kullanıcı: profil fotoğrafı yok; baş harflerden bir kimlik rozeti.
         var avatar = new Rectangle(pad, pad, S(44), S(44));
         using (var ab = new SolidBrush(BrowserForm.CAccent)) g.FillEllipse(ab, avatar);
-        Text2(g, Initials(userName!), bold, avatar, Color.White, TextFormatFlags.HorizontalCenter);
-        Text2(g, userName!, bold, new Rectangle(avatar.Right + S(12), pad + S(2), Width - avatar.Right - S(28), S(22)),
+        DrawTextLine(g, Initials(userName!), bold, avatar, Color.White, TextFormatFlags.HorizontalCenter);
+        DrawTextLine(g, userName!, bold, new Rectangle(avatar.Right + S(12), pad + S(2), Width - avatar.Right - S(28), S(22)),
               P.Text, TextFormatFlags.Default);
-        Text2(g, "Yerel profil · bu bilgisayar", small, new Rectangle(avatar.Right + S(12), pad + S(22), Width - avatar.Right - S(28), S(20)),
+        DrawTextLine(g, "Yerel profil · bu bilgisayar", small, new Rectangle(avatar.Right + S(12), pad + S(22), Width - avatar.Right - S(28), S(20)),
               P.Muted, TextFormatFlags.Default);
         using (var sep = new Pen(P.Sep)) g.DrawLine(sep, pad, S(76), Width - pad, S(76));
 
-        Text2(g, "TEMA", small, new Rectangle(pad, S(90), Width - pad * 2, S(22)), P.Muted, TextFormatFlags.Default);
+        DrawTextLine(g, "TEMA", small, new Rectangle(pad, S(90), Width - pad * 2, S(22)), P.Muted, TextFormatFlags.Default);
         string current = Host.Theme;
         for (int i = 0; i < 3; i++)
         {
@@ -110,7 +110,7 @@ internal class SettingsPopup : Popup
             }
             BrowserForm.DrawIcon(g, glyphs[i], Host.IconBig,
                 new Rectangle(r.X, r.Y + S(8), r.Width, S(30)), sel ? BrowserForm.CAccent : P.Text);
-            Text2(g, labels[i], Font, new Rectangle(r.X, r.Y + S(40), r.Width, S(24)), P.Text, TextFormatFlags.HorizontalCenter);
+            DrawTextLine(g, labels[i], Font, new Rectangle(r.X, r.Y + S(40), r.Width, S(24)), P.Text, TextFormatFlags.HorizontalCenter);
         }
 
         using (var sep = new Pen(P.Sep)) g.DrawLine(sep, pad, S(208), Width - pad, S(208));
@@ -120,9 +120,9 @@ internal class SettingsPopup : Popup
         if (hover == 3)
             using (var gp = BrowserForm.Rounded(adR, S(8)))
             using (var b = new SolidBrush(P.Hover)) g.FillPath(b, gp);
-        Text2(g, "Reklam ve izleyici engeli", Font, new Rectangle(adR.X + S(8), adR.Y + S(4), adR.Width - S(70), S(22)),
+        DrawTextLine(g, "Reklam ve izleyici engeli", Font, new Rectangle(adR.X + S(8), adR.Y + S(4), adR.Width - S(70), S(22)),
               P.Text, TextFormatFlags.Default);
-        Text2(g, AdBlock.Enabled ? "Bu oturumda " + AdBlock.Blocked + " istek engellendi" : "Kapalı", small,
+        DrawTextLine(g, AdBlock.Enabled ? "Bu oturumda " + AdBlock.Blocked + " istek engellendi" : "Kapalı", small,
               new Rectangle(adR.X + S(8), adR.Y + S(24), adR.Width - S(70), S(20)), P.Muted, TextFormatFlags.Default);
         {
             var tg = new Rectangle(adR.Right - S(48), adR.Y + (adR.Height - S(22)) / 2, S(40), S(22));
@@ -141,9 +141,9 @@ internal class SettingsPopup : Popup
         if (hover == 4)
             using (var gp = BrowserForm.Rounded(waR, S(8)))
             using (var b = new SolidBrush(P.Hover)) g.FillPath(b, gp);
-        Text2(g, "WhatsApp bildirimleri", Font, new Rectangle(waR.X + S(8), waR.Y + S(4), waR.Width - S(70), S(22)),
+        DrawTextLine(g, "WhatsApp bildirimleri", Font, new Rectangle(waR.X + S(8), waR.Y + S(4), waR.Width - S(70), S(22)),
               P.Text, TextFormatFlags.Default);
-        Text2(g, waOn ? "Arka planda açık kalır · ~200 MB bellek" : "Kapalı · yalnız tıklayınca açılır", small,
+        DrawTextLine(g, waOn ? "Arka planda açık kalır · ~200 MB bellek" : "Kapalı · yalnız tıklayınca açılır", small,
               new Rectangle(waR.X + S(8), waR.Y + S(24), waR.Width - S(70), S(20)), P.Muted, TextFormatFlags.Default);
         {
             var tg = new Rectangle(waR.Right - S(48), waR.Y + (waR.Height - S(22)) / 2, S(40), S(22));
@@ -167,12 +167,12 @@ internal class SettingsPopup : Popup
             var col = cm.Enabled ? P.Text : P.Muted;
             BrowserForm.DrawIcon(g, cm.Glyph, Host.IconSmall, new Rectangle(r.X + S(6), r.Y, S(24), r.Height),
                 cm.Enabled ? P.Muted : P.Sep);
-            Text2(g, cm.Label, Font, new Rectangle(r.X + S(36), r.Y, r.Width - S(120), r.Height), col, TextFormatFlags.Default);
+            DrawTextLine(g, cm.Label, Font, new Rectangle(r.X + S(36), r.Y, r.Width - S(120), r.Height), col, TextFormatFlags.Default);
             if (cm.Sub)
                 BrowserForm.DrawIcon(g, "\uE13A", Host.IconSmall,
                     new Rectangle(r.Right - S(28), r.Y, S(22), r.Height), P.Muted);
             else if (cm.Keys != null)
-                Text2(g, cm.Keys, small, new Rectangle(r.Right - S(110), r.Y, S(102), r.Height), P.Muted, TextFormatFlags.Right);
+                DrawTextLine(g, cm.Keys, small, new Rectangle(r.Right - S(110), r.Y, S(102), r.Height), P.Muted, TextFormatFlags.Right);
         }
         // The base paint runs after the popup's own drawing, so anything it draws lies on top.
         base.OnPaint(e);

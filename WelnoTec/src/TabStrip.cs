@@ -129,8 +129,8 @@ namespace WelnoTec
             int m = S(10);
             TextRenderer.DrawText(g, title, bold, new Rectangle(m, S(8), Width - m * 2, S(22)), p.Text,
                 TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine);
-            string host2 = Favicons.Host(url);
-            TextRenderer.DrawText(g, host2.Length > 0 ? host2 : url, small, new Rectangle(m, S(30), Width - m * 2, S(20)), p.Muted,
+            string domain = Favicons.Host(url);
+            TextRenderer.DrawText(g, domain.Length > 0 ? domain : url, small, new Rectangle(m, S(30), Width - m * 2, S(20)), p.Muted,
                 TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine);
 
             if (thumb != null)
@@ -165,7 +165,7 @@ namespace WelnoTec
             reset.Click += delegate { Host.SetZoom(1.0); };
             new ToolTip().SetToolTip(reset, "%100'e döndür (Ctrl+0)");
             Controls.Add(reset);
-            Refresh2();
+            UpdateValue();
         }
 
         private Button Btn(string glyph, int x, string tip)
@@ -181,6 +181,6 @@ namespace WelnoTec
         /// <summary>
         /// This is called after zoom changes so the label tracks the current zoom.
         /// </summary>
-        internal void Refresh2() { value.Text = BrowserForm.ZoomText(Host.Zoom()); }
+        internal void UpdateValue() { value.Text = BrowserForm.ZoomText(Host.Zoom()); }
     }
 }

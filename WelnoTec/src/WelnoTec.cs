@@ -332,16 +332,16 @@ namespace WelnoTec
                 TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
             int kindW = S(70);
             var kindR = new Rectangle(r.Right - kindW - S(8), r.Y, kindW, r.Height);
-            Text2(g, it.Kind, small, kindR, P.Muted, TextFormatFlags.Right);
+            DrawTextLine(g, it.Kind, small, kindR, P.Muted, TextFormatFlags.Right);
             int subW = string.IsNullOrEmpty(it.Sub) ? 0
                 : Math.Min(S(200), TextRenderer.MeasureText(it.Sub, small).Width + S(4));
             // The title gets whatever width is left between the icon and the kind column after the
             // subtitle, which is capped at 200 scaled pixels.
             var titleR = new Rectangle(iconR.Right + S(10), r.Y,
                 kindR.X - iconR.Right - S(20) - subW, r.Height);
-            Text2(g, it.Title ?? "", Font, titleR, P.Text, TextFormatFlags.Default);
+            DrawTextLine(g, it.Title ?? "", Font, titleR, P.Text, TextFormatFlags.Default);
             if (subW > 0)
-                Text2(g, it.Sub, small, new Rectangle(titleR.Right + S(6), r.Y, subW, r.Height),
+                DrawTextLine(g, it.Sub, small, new Rectangle(titleR.Right + S(6), r.Y, subW, r.Height),
                     P.Muted, TextFormatFlags.Default);
         }
     }

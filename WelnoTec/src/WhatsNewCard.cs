@@ -64,16 +64,16 @@ namespace WelnoTec
             ok.FlatAppearance.BorderSize = 0;
             ok.Click += (s, e) => Close();
 
-            var all2 = new IconBtn
+            var allNotes = new IconBtn
             {
                 Text = "Tüm sürüm notları", Size = new Size(S(180), S(34)),
                 Location = new Point(ok.Left - S(8) - S(180), y),
                 FlatStyle = FlatStyle.Flat, BackColor = P.Strip, ForeColor = P.Text, Font = Font
             };
-            all2.FlatAppearance.BorderSize = 0;
-            all2.FlatAppearance.MouseOverBackColor = P.Hover;
-            all2.Click += (s, e) => { Close(); Host.OpenNotesPage(); };
-            new ToolTip().SetToolTip(all2, "releases.example/torvavo sayfasında açılır");
+            allNotes.FlatAppearance.BorderSize = 0;
+            allNotes.FlatAppearance.MouseOverBackColor = P.Hover;
+            allNotes.Click += (s, e) => { Close(); Host.OpenNotesPage(); };
+            new ToolTip().SetToolTip(allNotes, "releases.example/torvavo sayfasında açılır");
 
             // Kapat butonu
             var x = new IconBtn
@@ -89,7 +89,7 @@ namespace WelnoTec
             new ToolTip().SetToolTip(x, "Kapat (Esc)");
 
             Controls.Add(ok);
-            Controls.Add(all2);
+            Controls.Add(allNotes);
             Controls.Add(x);
             // Height follows the measured rows: the button top, its 34-unit height and a 24-unit
             // bottom margin.
@@ -122,10 +122,10 @@ namespace WelnoTec
                 TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
 
             int left = badge.Right + S(14);
-            Text2(g, "torvavo " + version + " ile gelenler", title,
+            DrawTextLine(g, "torvavo " + version + " ile gelenler", title,
                 new Rectangle(left, S(Pad) - S(2), Width - left - S(52), S(28)), P.Text);
             // An empty date string leaves out the separator and the date.
-            Text2(g, "Güncelleme tamam" + (date.Length > 0 ? " · " + Tarih(date) : ""), small,
+            DrawTextLine(g, "Güncelleme tamam" + (date.Length > 0 ? " · " + Tarih(date) : ""), small,
                 new Rectangle(left, S(Pad) + S(26), Width - left - S(52), S(20)), P.Muted);
 
             using (SolidBrush dot = new SolidBrush(BrowserForm.CAccent))
@@ -141,7 +141,7 @@ namespace WelnoTec
 
             // The rows check keeps rows[0] from being read when there are no rows.
             if (extra > 0 && rows.Count > 0)
-                Text2(g, "ve " + extra + " yenilik daha, tümü sürüm notlarında.", small,
+                DrawTextLine(g, "ve " + extra + " yenilik daha, tümü sürüm notlarında.", small,
                     new Rectangle(rows[0].X, rows[rows.Count - 1].Bottom + S(6), rows[0].Width, S(20)), P.Muted);
         }
 
