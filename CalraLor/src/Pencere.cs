@@ -354,7 +354,7 @@ namespace CalraLor {
             long bayt = 0;
             // The old uninstall entry is removed so Settings does not list both products.
             try { Registry.CurrentUser.DeleteSubKeyTree(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\welnotec", false); } catch { }
-            var fileInfo = new DirectoryInfo(Hedef).GetFiles(); foreach (FileInfo f in fileInfo) bayt += f.Length;
+            foreach (FileInfo f in new DirectoryInfo(Hedef).GetFiles()) bayt += f.Length;
             using (var k = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\torvavo browser")) {
                 Version v;
                 k.SetValue("DisplayName", "torvavo browser");

@@ -181,9 +181,8 @@ namespace WelnoTec
         void ShowMailMenu()
         {
             ContextMenuStrip m = new ContextMenuStrip { Font = uiFont, ShowImageMargin = false };
-            foreach (Entry e in Store.Mailboxes)
+            foreach (Entry box in Store.Mailboxes)
             {
-                Entry box = e;
                 string id = box.Time.Ticks.ToString();
                 m.Items.Add(new ToolStripMenuItem(box.Title.Replace("&", "&&"), null, delegate
                 {

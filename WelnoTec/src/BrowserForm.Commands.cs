@@ -150,8 +150,7 @@ namespace WelnoTec
             List<PaletteItem> items = new List<PaletteItem>();
             foreach (Tab t in tabs)
             {
-                Tab t1 = t;
-                items.Add(new PaletteItem { Glyph = "\uE288", Title = t.Title, Sub = Favicons.Host(t.Core != null ? t.Core.Source : t.Pending), Kind = "Sekme", Run = delegate { Select(t1); } });
+                items.Add(new PaletteItem { Glyph = "\uE288", Title = t.Title, Sub = Favicons.Host(t.Core != null ? t.Core.Source : t.Pending), Kind = "Sekme", Run = delegate { Select(t); } });
             }
             foreach (MenuCmd c in MenuCommands())
                 if (!c.Sub && c.Enabled) { items.Add(new PaletteItem { Glyph = c.Glyph, Title = c.Label, Sub = c.Keys, Kind = "Komut", Always = true, Run = c.Run }); }

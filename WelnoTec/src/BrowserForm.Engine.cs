@@ -65,8 +65,7 @@ namespace WelnoTec
             {
                 if (t.Core == null) return;
                 AnnounceAudio(t);
-                bool isCur = Cur() == t;
-                if (isCur) UpdateChrome(); else strip.Invalidate();
+                if (Cur() == t) UpdateChrome(); else strip.Invalidate();
             };
             c.DocumentTitleChanged += (o, e) =>
             {
@@ -82,7 +81,7 @@ namespace WelnoTec
                 // A real address ends an internal page (history, reader); their own source is about:blank.
                 if (t.Url != Home) t.Internal = null;
                 if (Cur() == t) UpdateChrome();
-                if (Tray != null) Tray.Text = BrowserForm.TrayClip(t.Title + (audioTabs.Contains(t) ? " 🔊" : ""));
+                if (Tray != null) Tray.Text = TrayClip(t.Title + (audioTabs.Contains(t) ? " 🔊" : ""));
             };
             c.HistoryChanged += (o, e) => { if (Cur() == t) UpdateChrome(); };
             c.NavigationStarting += (o, e) => { t.Loading = true; if (Cur() == t) UpdateChrome(); strip.Invalidate(); };

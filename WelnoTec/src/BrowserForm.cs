@@ -332,13 +332,10 @@ namespace WelnoTec
                 m.Items.Add(new ToolStripMenuItem("(Chrome yer imi bulunamadı)") { Enabled = false });
             foreach (ChromeIceAktar.Profil pr in profiller)
             {
-                // The loop variable is copied so each handler keeps its own profile; under older
-                // C# rules a foreach variable is shared across iterations.
-                ChromeIceAktar.Profil pr1 = pr;
                 m.Items.Add(new ToolStripMenuItem((pr.Ad + "  (" + pr.Sayi + ")").Replace("&", "&&"), null,
                     delegate
                     {
-                        int n = Store.ImportBookmarks(ChromeIceAktar.Oku(pr1.Klasor));
+                        int n = Store.ImportBookmarks(ChromeIceAktar.Oku(pr.Klasor));
                         // Every bookmark is offered as a suggestion again, and Suggest skips the
                         // ones already known.
                         foreach (Entry b in Store.Bookmarks) { Suggest(b.Url); }
@@ -355,9 +352,8 @@ namespace WelnoTec
                 m.Items.Add(new ToolStripMenuItem("(Chrome ya da Edge geçmişi bulunamadı)") { Enabled = false });
             foreach (GecmisIceAktar.Kaynak k in kaynaklar)
             {
-                GecmisIceAktar.Kaynak kk = k;
                 m.Items.Add(new ToolStripMenuItem((k.Tarayici + " · " + k.Ad + (k.Sayi > 0 ? "  (" + k.Sayi + ")" : "")).Replace("&", "&&"), null,
-                    delegate { ImportBrowserHistory(kk); }));
+                    delegate { ImportBrowserHistory(k); }));
             }
             ShowUnderGear(m);
         }

@@ -173,7 +173,7 @@ namespace WelnoTec
             {
                 var g = new Grup { Ad = sablon[0], Ikon = sablon[1] };
                 for (int i = 2; i + 1 < sablon.Length; i += 2)
-                    g.Siteler.Add(new Entry { Time = System.DateTime.Now, Title = sablon[i], Url = sablon[i + 1] });
+                    g.Siteler.Add(new Entry { Time = DateTime.Now, Title = sablon[i], Url = sablon[i + 1] });
                 list.Add(g);
             }
             return list;
@@ -213,7 +213,7 @@ namespace WelnoTec
                     // A tick count that fails to parse becomes 0, which is DateTime.MinValue. The
                     // site line is still kept.
                     long tk; long.TryParse(p[0], out tk);
-                    cur.Siteler.Add(new Entry { Time = new System.DateTime(tk), Url = p[1], Title = p[2] });
+                    cur.Siteler.Add(new Entry { Time = new DateTime(tk), Url = p[1], Title = p[2] });
                 }
             }
             return list;

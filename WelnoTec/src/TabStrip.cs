@@ -101,7 +101,7 @@ namespace WelnoTec
             title = t.Title ?? "";
             // The internal page name wins. Otherwise the live source is used once the core exists,
             // else the pending url. It is never null.
-            url = t.Internal ?? ((object)t.Core != null ? t.Core.Source : t.Pending) ?? "";
+            url = t.Internal ?? (t.Core != null ? t.Core.Source : t.Pending) ?? "";
             thumb = t.Thumb;
             int w = S(256) + S(20);
             // The height is S(58) for the two text rows, plus S(154) for the thumbnail and its gap

@@ -314,7 +314,7 @@ namespace WelnoTec
             // The palette closes first and the action is queued on the host, so the action runs
             // after the palette is gone.
             Close(); // önce palet kapanır, eylem sonra kuyruktan çalışır
-            if (run != null) Host.BeginInvoke((Action)run);
+            if (run != null) Host.BeginInvoke(run);
         }
         void DrawRow(object sender, DrawItemEventArgs e)
         {
