@@ -126,13 +126,13 @@ namespace CalraLor {
                 TextRenderer.DrawText(g, bilgi, i == adim ? kalin : Font, new Rectangle(r.X + 26, r.Y, r.Width - 26, r.Height), renk, TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis);
             }
             var cubuk = Cubuk();
-            using (var p = Hap(cubuk)) using (var b = new SolidBrush(Ray)) g.FillPath(b, p);
+            using (var p = HapDugme.Yol(cubuk)) using (var b = new SolidBrush(Ray)) g.FillPath(b, p);
             int dolu = (int)(cubuk.Width * gosterilen);
             // The fill is drawn only once it is wider than the bar is tall. Below that, the two
             // end arcs of the pill path would overlap.
             if (dolu > cubuk.Height) {
                 var tam = new Rectangle(cubuk.X, cubuk.Y, dolu, cubuk.Height);
-                using (var p = Hap(tam)) {
+                using (var p = HapDugme.Yol(tam)) {
                     using (var b = new SolidBrush(Accent)) g.FillPath(b, p);
                     if (adim < adimlar.Length) {
                         // The clip is limited to the filled pill so the sheen never shows on the
@@ -152,10 +152,6 @@ namespace CalraLor {
             string yüzde = adim >= adimlar.Length ? (onceki != null && onceki != surum ? "Güncellendi: " + surum + ". İyi sörfler!" : "Hazır. İyi sörfler!") : "%" + (int)Math.Round(gosterilen * 100);
             TextRenderer.DrawText(g, yüzde, kucuk, new Rectangle(cubuk.X, cubuk.Bottom + 4, cubuk.Width, 18), adim >= adimlar.Length ? Basari : Soluk, TextFormatFlags.Right | TextFormatFlags.SingleLine);
         }
-        /// <summary>
-        /// Builds a pill shape from two half-circles whose diameter is the rectangle height.
-        /// </summary>
-        static GraphicsPath Hap(Rectangle r) { var g = new GraphicsPath(); int d = r.Height; g.AddArc(r.X, r.Y, d, d, 90, 180); g.AddArc(r.Right - d, r.Y, d, d, 270, 180); g.CloseFigure(); return g; }
 
         /// <summary>
         /// Every step is shown for at least 750 ms so the list can be followed by eye. A slower
@@ -225,7 +221,7 @@ namespace CalraLor {
         static bool Bizim(string dosya) { return dosya.StartsWith(Hedef + "\\", StringComparison.OrdinalIgnoreCase) || dosya.StartsWith(EskiHedef + "\\", StringComparison.OrdinalIgnoreCase); }
         /// <summary>
         /// The build number is padded to two digits, e.g. version 1.4.3 becomes "1.4.03". Kayit
-        /// repeats the same format for DisplayVersion, so both must change together.
+        /// writes DisplayVersion in the same format.
         /// </summary>
         static string Bicim(Version v) { return v.Major + "." + v.Minor + "." + v.Build.ToString("00"); }
         static string KuruluSurum() {
@@ -358,9 +354,8 @@ namespace CalraLor {
             using (var k = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\torvavo browser")) {
                 Version v;
                 k.SetValue("DisplayName", "torvavo browser");
-                // Uses the same format as Bicim, and falls back to "1.0.00" when the exe has no
-                // parseable version.
-                k.SetValue("DisplayVersion", Version.TryParse(FileVersionInfo.GetVersionInfo(exe).FileVersion ?? "", out v) ? v.Major + "." + v.Minor + "." + v.Build.ToString("00") : "1.0.00");
+                // Falls back to "1.0.00" when the exe has no parseable version.
+                k.SetValue("DisplayVersion", Version.TryParse(FileVersionInfo.GetVersionInfo(exe).FileVersion ?? "", out v) ? Bicim(v) : "1.0.00");
                 k.SetValue("Publisher", "Kuzey Yazılım"); k.SetValue("DisplayIcon", exe + ",0");
                 k.SetValue("InstallLocation", Hedef);
                 k.SetValue("UninstallString", "powershell.exe -NoProfile -ExecutionPolicy Bypass -File \"" + Path.Combine(Hedef, "kaldir.ps1") + "\"");

@@ -200,7 +200,7 @@ namespace WelnoTec
             Status(k.Tarayici + " geçmişi okunuyor…");
             List<Entry> list = null;
             string err = null;
-            try { list = await Task.Run(() => GecmisIceAktar.Oku(k.Dosya, 5000)); }
+            try { list = await Task.Run(() => GecmisIceAktar.Oku(k.Dosya, Store.HistoryCap)); }
             catch (IOException) { err = k.Tarayici + " geçmiş dosyasını kilitli tutuyor. " + k.Tarayici + "'yi kapatıp yeniden deneyin."; }
             catch (Exception e) { err = "Geçmiş okunamadı: " + e.Message; }
             // Runs before the IsDisposed check, so it is called on every path, including failures.

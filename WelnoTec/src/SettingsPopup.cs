@@ -152,7 +152,7 @@ internal class SettingsPopup : Popup
             int d = S(16), tx = waOn ? tg.Right - d - S(3) : tg.X + S(3);
             using (var b = new SolidBrush(Color.White)) g.FillEllipse(b, tx, tg.Y + (tg.Height - d) / 2, d, d);
         }
-        using (var sep = new Pen(P.Sep)) g.DrawLine(sep, pad, S(332), Width - pad, S(332));
+        using (var sep = new Pen(P.Sep)) g.DrawLine(sep, pad, S(CmdTop), Width - pad, S(CmdTop));
 
         // Uygulama komutları.
         for (int i = 0; i < cmds.Count; i++)

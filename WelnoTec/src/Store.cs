@@ -30,7 +30,7 @@ namespace WelnoTec
     /// </summary>
     internal static class Store
     {
-        private const int HistoryCap = 5000;
+        internal const int HistoryCap = 5000;
 
         public static readonly string Dir = DataDir();
 

@@ -232,7 +232,7 @@ namespace WelnoTec
             {
                 Location = new Point(S(8), S(56)), Size = new Size(Width - S(16), S(342)),
                 BorderStyle = BorderStyle.None, DrawMode = DrawMode.OwnerDrawFixed,
-                ItemHeight = S(38), BackColor = P.Bar, ForeColor = P.Text,
+                ItemHeight = S(RowH), BackColor = P.Bar, ForeColor = P.Text,
                 IntegralHeight = false, TabStop = false,
             };
             list.DrawItem += DrawRow;
