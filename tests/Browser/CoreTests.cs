@@ -11,7 +11,7 @@ using Xunit;
 
 namespace WelnoTec.Tests.Browser
 {
-    // Issue #4: BrowserForm's window, tabs, address bar, navigation, session and history.
+    // BrowserForm's window, tabs, address bar, navigation, session and history.
     public class CoreTests : IDisposable
     {
         // No test leaves a session for the next window to restore.

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace WelnoTec.Tests.Browser
 {
-    // Issue #6: history import, downloads, WhatsApp and mailbox views, tray and alerts.
+    // History import, downloads, WhatsApp and mailbox views, tray and alerts.
     public class ImportTests : IDisposable
     {
         // No tab of this test comes back in a later test's start.

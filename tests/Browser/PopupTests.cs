@@ -8,7 +8,7 @@ using Xunit;
 
 namespace WelnoTec.Tests.Browser
 {
-    // Issue #5: popups and dialogs.
+    // Popups and dialogs.
     public class PopupTests : IDisposable
     {
         // No tab of this test comes back in a later test's start.
